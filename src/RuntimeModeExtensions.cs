@@ -1,0 +1,34 @@
+using System;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace FendaVia.Em2s.Runtime;
+
+public static class RuntimeModeExtensions
+{
+    /// <summary>
+    /// A null provider, or one without IConfiguration, passes null on and ends up as Nominal
+    /// through the catch below.
+    /// </summary>
+    public static RuntimeMode GetRuntimeMode(this System.IServiceProvider serviceProvider) =>
+        (serviceProvider?.GetService<IConfiguration>()).GetRuntimeMode();
+
+    /// <summary>
+    /// Same as above for the runtime's own IServiceProvider, which resolves through TryGetService.
+    /// </summary>
+    public static RuntimeMode GetRuntimeMode(this IServiceProvider serviceProvider) =>
+        (serviceProvider?.TryGetService<IConfiguration>()).GetRuntimeMode();
+
+    public static RuntimeMode GetRuntimeMode(this IConfiguration configuration)
+    {
+        // This key must stay equal to RuntimeModeConst.ConfigurationKey.
+        try
+        {
+            return configuration.GetValue<RuntimeMode>("Em2s:Mode");
+        }
+        catch
+        {
+            return RuntimeMode.Nominal;
+        }
+    }
+}
