@@ -7,6 +7,21 @@ namespace FendaVia.Em2s.Runtime;
 internal static class LegacyModuleHandlerHelper
 {
     /// <summary>
+    /// Registers every service the configuration declares: as a singleton when asSingleton is true,
+    /// else as a versioned service.
+    /// </summary>
+    public static void Initialize(ApplicationConfiguration configuration, RuntimeInitializationContext context, bool asSingleton)
+    {
+        foreach (var service in configuration.Services)
+        {
+            if (asSingleton)
+                context.RegisterService(service);
+            else
+                context.RegisterVersionedService(service);
+        }
+    }
+
+    /// <summary>
     /// The checks are ordered: an instance with a contract wins, then a bare instance, then a
     /// contract with an implementation type. Anything else registers nothing.
     /// </summary>

@@ -9,8 +9,8 @@ namespace FendaVia.Em2s.Runtime
     {
         public static bool IsLicenseValidOrLicenseCheckDisabled(this ILicenseInfoProvider licenseInfoProvider)
         {
-            // UnlicensedMode counts as allowed just like Valid. Every other status returns false.
-            return licenseInfoProvider.Status == LicenseStatus.UnlicensedMode
+            // NoLicenseCheck counts as allowed just like Valid. Every other status returns false.
+            return licenseInfoProvider.Status == LicenseStatus.NoLicenseCheck
                 || licenseInfoProvider.Status == LicenseStatus.Valid;
         }
     }

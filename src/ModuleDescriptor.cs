@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using FendaVia.Em2s.Core.Common.Extensions;
 using FendaVia.Em2s.Runtime;
 using System;
 

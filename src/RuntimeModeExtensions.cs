@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using IServiceProvider = FendaVia.Em2s.Core.Common.IServiceProvider;
 
 namespace FendaVia.Em2s.Runtime;
 
