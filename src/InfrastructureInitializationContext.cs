@@ -12,10 +12,10 @@ namespace FendaVia.Em2s.Runtime
         /// </summary>
         public InfrastructureInitializationContext(IEm2sRuntimeOptions options, Action<DbContextOptionsBuilder> contextBuilderAction)
         {
+            var databaseType = options.Configuration.GetDatabaseType();
             // GetConnectionString returns null when the named entry is missing; the context keeps
             // that null and does not reject it.
-            var connectionString = options.Configuration.GetConnectionString(options.ConnectionStringName);
-            var databaseType = options.Configuration.GetDatabaseType();
+            var connectionString = options.Configuration.GetConnectionString(databaseType == DatabaseType.Postgres ? options.PostGreConnectionStringName : options.ConnectionStringName);
             Services = options.Services;
             ConnectionString = connectionString;
             Type = databaseType;

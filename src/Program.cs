@@ -1,2 +1,7 @@
-var app = WebApplication.CreateBuilder(args).Build();
+using FendaVia.Em2s.Runtime;
+
+var builder = WebApplication.CreateBuilder(args);
+var runtime = Em2sRuntime.Create(builder);
+var app = builder.Build();
+runtime.ConfigurePipeline(app);
 app.Run();
