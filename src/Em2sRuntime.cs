@@ -1,6 +1,9 @@
 using System.Runtime.Loader;
+using FendaVia.Em2s.Common;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.Execution;
+using FendaVia.Em2s.Runtime.Services;
+using FendaVia.Em2s.Runtime.VersionScope;
 using Microsoft.EntityFrameworkCore;
 using OpenTelemetry.Metrics;
 using OpenTelemetry.Trace;
@@ -67,6 +70,8 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
             var configurationApplication = services.GetRequiredService<IConfigurationApplication>();
             ForEachModule(nameof(IRuntimeModule.ConfigurationApplicationReady), module => module.ConfigurationApplicationReady(new ConfigurationApplicationStartedContext(configurationApplication)));
             await RunStartupTasksAsync(cancellationToken);
+            if (services.GetRuntimeMode() != RuntimeMode.Minimal)
+                await services.GetRequiredService<IRuntimeVersionManager>().ApplyLatestClosedVersionAsync();
             var startedContext = new RuntimeStartedContext(services.GetRequiredService<IExecutionManager>().EntityStore, services);
             foreach (var module in modules)
             {
@@ -83,13 +88,13 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
         }
     }
 
-    public Task StopAsync(CancellationToken cancellationToken)
+    public async Task StopAsync(CancellationToken cancellationToken)
     {
         SetStatus(RuntimeStatus.Stopping);
+        await ((RuntimeVersionManager)services.GetRequiredService<IRuntimeVersionManager>()).CloseAsync();
         var shutdownContext = new ApplicationShutdownContext(services.GetRequiredService<IExecutionManager>().EntityStore, services);
         ForEachModule(nameof(IRuntimeModule.ApplicationShutdown), module => module.ApplicationShutdown(shutdownContext));
         SetStatus(RuntimeStatus.Stopped);
-        return Task.CompletedTask;
     }
 
     private void Initialize(IServiceCollection services, IConfiguration configuration)
@@ -124,6 +129,10 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
         services.AddSingleton<IEm2sRuntime>(this).AddSingleton<IModuleService>(this).AddHostedService(_ => this);
         services.AddSingleton<IConfigurationApplication, ConfigurationApplication>();
         services.AddSingleton<IExecutionManager>(provider => new ExecutionManager(modules.Select(module => module.Instance), provider));
+        services.AddSingleton<IRootServiceProvider>(provider => new RootServiceProvider(provider));
+        services.AddSingleton<IRuntimeCurrentVersionManager, RuntimeCurrentVersionManager>();
+        services.AddSingleton<IRuntimeVersionedServiceManager, RuntimeVersionedServiceManager>();
+        services.AddSingleton<IRuntimeVersionManager, RuntimeVersionManager>();
     }
 
     private static void UseDatabase(DbContextOptionsBuilder builder, InfrastructureInitializationContext context)
@@ -167,5 +176,12 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
     {
         Status = status;
         logger.LogInformation("Runtime status: {Status}", status);
+    }
+
+    private sealed class RootServiceProvider(System.IServiceProvider provider) : IRootServiceProvider
+    {
+        public object? GetService(Type serviceType) => provider.GetService(serviceType);
+
+        public T? TryGetService<T>() where T : class => provider.GetService<T>();
     }
 }

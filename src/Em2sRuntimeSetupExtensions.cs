@@ -175,8 +175,9 @@ namespace FendaVia.Em2s.Runtime
                 {
                     var tServices = service2.GetType();
                     // Repeats the registration-time check for factory-built services, whose
-                    // concrete type was not known when they were registered.
-                    if (typeof(IDisposable).IsAssignableFrom(tServices))
+                    // concrete type was not known when they were registered: IDisposable is
+                    // refused unless the class also implements IRuntimeDisposable.
+                    if (typeof(IDisposable).IsAssignableFrom(tServices) && !typeof(IRuntimeDisposable).IsAssignableFrom(tServices))
                     {
                         throw new ArgumentException("To be used as versioned service, the class " + tServices.FullName + " must implement IRuntimeDisposable instead of IDisposable", nameof(serviceType));
                     }

@@ -2,7 +2,10 @@ using System.Diagnostics.Metrics;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using FendaVia.Em2s.Execution;
+using FendaVia.Em2s.Runtime.Services;
 using OpenTelemetry.Metrics;
+using static FendaVia.Em2s.Runtime.Tests.TestModule;
 
 namespace FendaVia.Em2s.Runtime.Tests;
 
@@ -23,7 +26,8 @@ public class RuntimeTests
         Assert.Equal(
         [
             "InitializeInfrastructure", "Initialize", "ConfigurePipeline", "ConfigurationApplicationReady Starting",
-            "StartupTask early", "StartupTask failing", "RuntimeStarted", "ApplicationShutdown Stopping",
+            "StartupTask early", "StartupTask failing", "VersionLoading refused", "VersionStarting 2", "VersionStarted 2",
+            "RuntimeStarted", "VersionClosing 2", "ApplicationShutdown Stopping",
         ], module.Hooks);
     }
 
@@ -69,5 +73,43 @@ public class RuntimeTests
             Database(("Em2s:DatabaseType", "Postgres"), ("ConnectionStrings:Em2sPostgres", "Host=pg"), ("ConnectionStrings:Em2s", "Server=sql")));
         Assert.Equal(("Server=sql", "Microsoft.EntityFrameworkCore.SqlServer"),
             Database(("ConnectionStrings:Em2sPostgres", "Host=pg"), ("ConnectionStrings:Em2s", "Server=sql")));
+    }
+
+    [Fact]
+    public async Task AVersionedServiceIsOneInstanceAVersion()
+    {
+        var (app, _, module) = TestHost.Build();
+        await using var _ = app;
+        await app.StartAsync();
+        var versions = app.Services.GetRequiredService<IRuntimeVersionManager>();
+        var tasks = () => app.Services.GetRequiredService<IExecutionManager>().ScheduledTasks.Select(task => task.Name.Value);
+        var first = app.Services.GetRequiredService<IVersioned>();
+        Assert.Same(first, app.Services.GetRequiredService<IVersioned>());
+        Assert.Equal(["tick"], tasks());
+
+        Assert.True((await versions.ApplyAsync(1)).IsValid);
+        var second = app.Services.GetRequiredService<IVersioned>();
+        Assert.NotSame(first, second);
+        Assert.True(((Versioned)first).Disposed);
+        Assert.Equal(["tick"], tasks());
+        Assert.Equal(["VersionClosing 2", "VersionLoading refused", "VersionStarting 1", "VersionStarted 1"], module.Hooks[^4..]);
+
+        Assert.False((await versions.ApplyAsync(99)).IsValid);
+        Assert.Same(second, app.Services.GetRequiredService<IVersioned>());
+        Assert.Equal("VersionStarted 1", module.Hooks[^1]);
+        await app.StopAsync();
+    }
+
+    [Fact]
+    public async Task MinimalModeStartsNoVersionAndResolvesOnlyFallbacks()
+    {
+        var (app, _, module) = TestHost.Build(("Em2s:Mode", "Minimal"));
+        await using var _ = app;
+        await app.StartAsync();
+
+        Assert.IsType<FallbackVersioned>(app.Services.GetRequiredService<IVersioned>());
+        Assert.Throws<NotSupportedInMinimalModeException>(() => app.Services.GetService<NoFallback>());
+        Assert.DoesNotContain(module.Hooks, hook => hook.StartsWith("Version"));
+        await app.StopAsync();
     }
 }

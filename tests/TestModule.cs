@@ -1,4 +1,5 @@
 using FendaVia.Em2s.Alarms;
+using FendaVia.Em2s.Execution;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
@@ -33,7 +34,19 @@ public sealed class TestModule : RuntimeModuleBase
         context.RegisterStartupTask<FailingTask>();
         context.RegisterStartupTask<EarlyTask>();
         context.AddHealthCheck<HealthCheck>("test");
+        context.Services.AddVersioned<IVersioned, Versioned, FallbackVersioned>();
+        context.RegisterVersionedService<NoFallback>();
+        context.RegisterTasks(tasks => tasks.RegisterTask(LocalizableString.FromString("tick"), _ => new Workflow(() => Task.CompletedTask), new ScheduledTaskOptions(TimeSpan.FromMilliseconds(20))));
     }
+
+    protected override void OnVersionLoading(RuntimeVersionLoadingContext context) =>
+        Hooks.Add("VersionLoading " + (Record.Exception(() => context.GetService(typeof(IVersioned))) is InvalidOperationException ? "refused" : "resolved"));
+
+    protected override void OnVersionStarting(RuntimeVersionStartingContext context) => Hooks.Add("VersionStarting " + context.EntityStore.VersionId);
+
+    protected override void OnVersionStarted(RuntimeVersionStartedContext context) => Hooks.Add("VersionStarted " + context.EntityStore.VersionId);
+
+    protected override void OnVersionClosing(Modularity.RuntimeVersionClosingContext context) => Hooks.Add("VersionClosing " + context.EntityStore.VersionId);
 
     protected override void OnConfigurePipeline(ApplicationPipelineConfigurationContext context) => Hooks.Add("ConfigurePipeline");
 
@@ -48,6 +61,27 @@ public sealed class TestModule : RuntimeModuleBase
 
     protected override void OnApplicationShutdown(ApplicationShutdownContext context) =>
         Hooks.Add("ApplicationShutdown " + context.ServiceProvider.GetRequiredService<IEm2sRuntime>().Status);
+
+    public interface IVersioned;
+
+    /// <summary>
+    /// Implements IDisposable beside IRuntimeDisposable, which versioned services may do.
+    /// </summary>
+    public sealed class Versioned : IVersioned, IRuntimeDisposable, IDisposable
+    {
+        public bool Disposed { get; private set; }
+
+        public void Dispose() => Disposed = true;
+    }
+
+    public sealed class FallbackVersioned : IVersioned;
+
+    public sealed class NoFallback;
+
+    public sealed class Workflow(Func<Task> run) : ITaskWorkflow
+    {
+        public Task ExecuteAsync() => run();
+    }
 
     private sealed class AlarmListener : IAlarmListener;
 
