@@ -133,6 +133,7 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
         services.AddSingleton<IRuntimeCurrentVersionManager, RuntimeCurrentVersionManager>();
         services.AddSingleton<IRuntimeVersionedServiceManager, RuntimeVersionedServiceManager>();
         services.AddSingleton<IRuntimeVersionManager, RuntimeVersionManager>();
+        services.AddSingleton<IRuntimeScheduler, RuntimeScheduler>();
     }
 
     private static void UseDatabase(DbContextOptionsBuilder builder, InfrastructureInitializationContext context)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using FendaVia.Em2s.Alarms;
 using FendaVia.Em2s.Execution;
 using Microsoft.Extensions.Configuration;
@@ -16,6 +17,10 @@ public sealed class TestModule : RuntimeModuleBase
     public InfrastructureInitializationContext? Infrastructure { get; private set; }
     public IAlarmListener Listener { get; } = new AlarmListener();
     public List<Metric> Metrics { get; } = new();
+    /// <summary>
+    /// Runs of the scheduled task "tick", by configuration version.
+    /// </summary>
+    public ConcurrentDictionary<int, int> Ticks { get; } = new();
 
     public static TestModule Of(IModuleService runtime) => (TestModule)runtime.GetModules().Single().Instance;
 
@@ -36,7 +41,11 @@ public sealed class TestModule : RuntimeModuleBase
         context.AddHealthCheck<HealthCheck>("test");
         context.Services.AddVersioned<IVersioned, Versioned, FallbackVersioned>();
         context.RegisterVersionedService<NoFallback>();
-        context.RegisterTasks(tasks => tasks.RegisterTask(LocalizableString.FromString("tick"), _ => new Workflow(() => Task.CompletedTask), new ScheduledTaskOptions(TimeSpan.FromMilliseconds(20))));
+        context.RegisterTasks(tasks => tasks.RegisterTask(LocalizableString.FromString("tick"), creation => new Workflow(() =>
+        {
+            Ticks.AddOrUpdate(creation.ExecutionContext.EntityStore.VersionId!.Value, 1, (_, count) => count + 1);
+            return Task.CompletedTask;
+        }), new ScheduledTaskOptions(TimeSpan.FromMilliseconds(20))));
     }
 
     protected override void OnVersionLoading(RuntimeVersionLoadingContext context) =>

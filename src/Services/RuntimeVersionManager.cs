@@ -5,14 +5,16 @@ using FendaVia.Em2s.Runtime.VersionScope;
 namespace FendaVia.Em2s.Runtime.Services;
 
 /// <summary>
-/// Switches the running configuration version: the old one closes (its Closing hooks, then its
-/// versioned services disposed), the new one loads, becomes current and starts.
+/// Switches the running configuration version: the old one's task triggers stop and its running
+/// tasks end, it closes (its Closing hooks, then its versioned services disposed), and the new one
+/// loads, becomes current, starts and has its tasks scheduled.
 /// </summary>
 internal sealed class RuntimeVersionManager(
     IConfigurationApplication configurationApplication,
     IExecutionManager executionManager,
     IRuntimeCurrentVersionManager currentVersionManager,
     IRuntimeVersionedServiceManager versionedServiceManager,
+    IRuntimeScheduler scheduler,
     System.IServiceProvider serviceProvider,
     ILogger<RuntimeVersionManager> logger) : IRuntimeVersionManager
 {
@@ -33,11 +35,12 @@ internal sealed class RuntimeVersionManager(
         await gate.WaitAsync();
         try
         {
-            CloseRunningVersion();
+            await CloseRunningVersionAsync();
             executionManager.Load(versionId!.Value);
             currentVersionManager.SetCurrentVersion(versionId.Value);
             versionedServiceManager.LoadServices(serviceProvider);
             executionManager.Start();
+            scheduler.ScheduleTasks(executionManager.ExecutionContext!, executionManager.ScheduledTasks);
             logger.LogInformation("Configuration version {Version} started", versionId);
         }
         finally
@@ -55,7 +58,7 @@ internal sealed class RuntimeVersionManager(
         await gate.WaitAsync();
         try
         {
-            CloseRunningVersion();
+            await CloseRunningVersionAsync();
         }
         finally
         {
@@ -63,10 +66,22 @@ internal sealed class RuntimeVersionManager(
         }
     }
 
-    private void CloseRunningVersion()
+    private async Task CloseRunningVersionAsync()
     {
         if (executionManager.ExecutionContext?.EntityStore.VersionId is not int version)
             return;
+        scheduler.StopTriggersOfTasks();
+        var noTaskRuns = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler<int> lastTaskEnded = (_, endedVersion) =>
+        {
+            if (endedVersion == version)
+                noTaskRuns.TrySetResult();
+        };
+        scheduler.NoMoreTaskScheduledOnVersion += lastTaskEnded;
+        if (!scheduler.HasRunningTaskOnVersion(version))
+            noTaskRuns.TrySetResult();
+        await noTaskRuns.Task;
+        scheduler.NoMoreTaskScheduledOnVersion -= lastTaskEnded;
         executionManager.Close();
         versionedServiceManager.DisposeServices(version);
         logger.LogInformation("Configuration version {Version} closed", version);
