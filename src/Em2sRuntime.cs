@@ -19,7 +19,7 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
 {
     private readonly List<ModuleDescriptor> modules = new();
     private ILogger logger;
-    private System.IServiceProvider services = null!;
+    private System.IServiceProvider serviceProvider = null!;
 
     static Em2sRuntime()
     {
@@ -57,8 +57,8 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
     /// </summary>
     public void ConfigurePipeline(WebApplication app)
     {
-        services = app.Services;
-        logger = services.GetRequiredService<ILogger<Em2sRuntime>>();
+        serviceProvider = app.Services;
+        logger = serviceProvider.GetRequiredService<ILogger<Em2sRuntime>>();
         ForEachModule(nameof(IRuntimeModule.ConfigurePipeline), module => module.ConfigurePipeline(new ApplicationPipelineConfigurationContext(app, app.Environment)));
     }
 
@@ -67,12 +67,12 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
         SetStatus(RuntimeStatus.Starting);
         try
         {
-            var configurationApplication = services.GetRequiredService<IConfigurationApplication>();
+            var configurationApplication = serviceProvider.GetRequiredService<IConfigurationApplication>();
             ForEachModule(nameof(IRuntimeModule.ConfigurationApplicationReady), module => module.ConfigurationApplicationReady(new ConfigurationApplicationStartedContext(configurationApplication)));
             await RunStartupTasksAsync(cancellationToken);
-            if (services.GetRuntimeMode() != RuntimeMode.Minimal)
-                await services.GetRequiredService<IRuntimeVersionManager>().ApplyLatestClosedVersionAsync();
-            var startedContext = new RuntimeStartedContext(services.GetRequiredService<IExecutionManager>().EntityStore, services);
+            if (serviceProvider.GetRuntimeMode() != RuntimeMode.Minimal)
+                await serviceProvider.GetRequiredService<IRuntimeVersionManager>().ApplyLatestClosedVersionAsync();
+            var startedContext = new RuntimeStartedContext(serviceProvider.GetRequiredService<IExecutionManager>().EntityStore, serviceProvider);
             foreach (var module in modules)
             {
                 await ((IRuntimeModule)module.Instance).RuntimeStartedAsync(startedContext);
@@ -91,8 +91,8 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
     public async Task StopAsync(CancellationToken cancellationToken)
     {
         SetStatus(RuntimeStatus.Stopping);
-        await ((RuntimeVersionManager)services.GetRequiredService<IRuntimeVersionManager>()).CloseAsync();
-        var shutdownContext = new ApplicationShutdownContext(services.GetRequiredService<IExecutionManager>().EntityStore, services);
+        await ((RuntimeVersionManager)serviceProvider.GetRequiredService<IRuntimeVersionManager>()).CloseAsync();
+        var shutdownContext = new ApplicationShutdownContext(serviceProvider.GetRequiredService<IExecutionManager>().EntityStore, serviceProvider);
         ForEachModule(nameof(IRuntimeModule.ApplicationShutdown), module => module.ApplicationShutdown(shutdownContext));
         SetStatus(RuntimeStatus.Stopped);
     }
@@ -150,7 +150,7 @@ public sealed class Em2sRuntime : IEm2sRuntime, IModuleService, IHostedService
     /// </summary>
     private async Task RunStartupTasksAsync(CancellationToken cancellationToken)
     {
-        foreach (var task in services.GetServices<IStartupTask>().OrderBy(task => task.Order))
+        foreach (var task in serviceProvider.GetServices<IStartupTask>().OrderBy(task => task.Order))
         {
             try
             {
