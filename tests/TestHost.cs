@@ -23,6 +23,6 @@ internal static class TestHost
         var runtime = Em2sRuntime.Create(builder);
         var app = builder.Build();
         runtime.ConfigurePipeline(app);
-        return (app, runtime, TestModule.Of(runtime));
+        return (app, runtime, (TestModule)runtime.GetModules().Single().Instance);
     }
 }

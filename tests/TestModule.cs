@@ -22,8 +22,6 @@ public sealed class TestModule : RuntimeModuleBase
     /// </summary>
     public ConcurrentDictionary<int, int> Ticks { get; } = new();
 
-    public static TestModule Of(IModuleService runtime) => (TestModule)runtime.GetModules().Single().Instance;
-
     protected override void OnInitializeInfrastructure(InfrastructureInitializationContext context)
     {
         Hooks.Add("InitializeInfrastructure");
