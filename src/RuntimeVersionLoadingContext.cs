@@ -8,10 +8,9 @@ namespace FendaVia.Em2s.Runtime;
 public class RuntimeVersionLoadingContext : IServiceProvider
 {
     /// <summary>
-    /// Static: the versioned type set is built once from the first provider seen and shared by
-    /// every later instance.
+    /// The versioned type set, built once from this context's provider.
     /// </summary>
-    private static HashSet<Type>? versionedServiceTypes;
+    private HashSet<Type>? versionedServiceTypes;
 
     private readonly IServiceProvider serviceProvider;
 
