@@ -102,7 +102,7 @@ namespace FendaVia.Em2s.Runtime
         /// </summary>
         private static object VersionedServiceFactory(Type serviceType, IRootServiceProvider serviceProvider)
         {
-            var service = ServiceProviderServiceExtensions.GetService<IConfiguration>(serviceProvider);
+            var configuration = ServiceProviderServiceExtensions.GetService<IConfiguration>(serviceProvider);
             // Last() takes the most recent registration, so a later AddVersioned for the same
             // service type wins. It throws if the type was never registered.
             var versionedServiceInformation = ((IEnumerable<VersionedServiceRegistration>) ServiceProviderServiceExtensions.GetServices<VersionedServiceRegistration>(serviceProvider).ToArray<VersionedServiceRegistration>()).Last<VersionedServiceRegistration>(r => r.ServiceType == serviceType);
@@ -124,13 +124,13 @@ namespace FendaVia.Em2s.Runtime
             // we wait the entity store to be loaded with a maximum delay
             // we do it because fot the first startup, a connection may take time to be established with the database
             // we will wait the default connection delay (1 minutes by default) to the runtime version loading
-            double _maxIteration = (service?.GetValue<TimeSpan?>("Em2s:MaxEntityStoreLoadingDelay") ?? TimeSpan.FromMinutes(1)).TotalMilliseconds / 100;
+            double maxIterations = (configuration?.GetValue<TimeSpan?>("Em2s:MaxEntityStoreLoadingDelay") ?? TimeSpan.FromMinutes(1)).TotalMilliseconds / 100;
             var executionManager = serviceProvider.GetService<IExecutionManager>();
             // Without an execution manager there is no waiting, and resolution goes straight to
             // the current version.
             if (executionManager != null)
             {
-                for (int i = 0; i < _maxIteration; i++)
+                for (int i = 0; i < maxIterations; i++)
                 {
                     // This blocks the calling thread while the state stays Starting, for up to the
                     // configured delay.
@@ -158,10 +158,10 @@ namespace FendaVia.Em2s.Runtime
                 var versionedServiceManager = ServiceProviderServiceExtensions.GetRequiredService<IRuntimeVersionedServiceManager>(serviceProvider);
                 // A cached instance for this version is reused, so all resolves within one version
                 // share one object.
-                var service2 = versionedServiceManager.GetService(serviceType, currentVersion.Value);
-                if (service2 != null)
+                var versionedService = versionedServiceManager.GetService(serviceType, currentVersion.Value);
+                if (versionedService != null)
                 {
-                    return service2;
+                    return versionedService;
                 }
 
                 // A registered factory takes precedence over the implementation type.
@@ -170,23 +170,23 @@ namespace FendaVia.Em2s.Runtime
 
                 // GetOrAddService returns whichever instance got stored for this version, so it
                 // may differ from newInstance.
-                service2 = versionedServiceManager.GetOrAddService(serviceType, currentVersion.Value, newInstance);
-                if (service2 != null)
+                versionedService = versionedServiceManager.GetOrAddService(serviceType, currentVersion.Value, newInstance);
+                if (versionedService != null)
                 {
-                    var tServices = service2.GetType();
+                    var instanceType = versionedService.GetType();
                     // Repeats the registration-time check for factory-built services, whose
                     // concrete type was not known when they were registered: IDisposable is
                     // refused unless the class also implements IRuntimeDisposable.
-                    if (typeof(IDisposable).IsAssignableFrom(tServices) && !typeof(IRuntimeDisposable).IsAssignableFrom(tServices))
+                    if (typeof(IDisposable).IsAssignableFrom(instanceType) && !typeof(IRuntimeDisposable).IsAssignableFrom(instanceType))
                     {
-                        throw new ArgumentException("To be used as versioned service, the class " + tServices.FullName + " must implement IRuntimeDisposable instead of IDisposable", nameof(serviceType));
+                        throw new ArgumentException("To be used as versioned service, the class " + instanceType.FullName + " must implement IRuntimeDisposable instead of IDisposable", nameof(serviceType));
                     }
                 }
                 else
                 {
                     throw new InvalidOperationException($"No instance found for the versioned service '{serviceType.FullName}' at version {currentVersion.Value}");
                 }
-                return service2;
+                return versionedService;
             }
 
             // A null current version with no fallback means the service cannot be supplied at all.
