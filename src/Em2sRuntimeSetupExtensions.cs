@@ -19,17 +19,17 @@ namespace FendaVia.Em2s.Runtime
         {
             if (services == null)
                 throw new ArgumentNullException(nameof (services));
-            if (serviceType == (Type) null)
+            if (serviceType == null)
                 throw new ArgumentNullException(nameof (serviceType));
             if (implementationFactory == null)
                 throw new ArgumentNullException(nameof (implementationFactory));
             // The registration marker is what VersionedServiceFactory looks up later. Without it,
             // resolving serviceType fails in Last().
-            ServiceCollectionServiceExtensions.AddSingleton<VersionedServiceRegistration>(services, new VersionedServiceRegistration(serviceType, implementationFactory));
+            services.AddSingleton(new VersionedServiceRegistration(serviceType, implementationFactory));
             // Transient on purpose: each resolve asks for the current version, so callers get the
             // instance for whichever version is loaded at that moment.
-            ServiceCollectionServiceExtensions.AddTransient(services, serviceType, serviceProvider =>
-            VersionedServiceFactory(serviceType, ServiceProviderServiceExtensions.GetRequiredService<IRootServiceProvider>(serviceProvider)));
+            services.AddTransient(serviceType, serviceProvider =>
+            VersionedServiceFactory(serviceType, serviceProvider.GetRequiredService<IRootServiceProvider>()));
             return services;
         }
 
@@ -41,26 +41,26 @@ namespace FendaVia.Em2s.Runtime
         {
             if (services == null)
                 throw new ArgumentNullException(nameof (services));
-            if (serviceType == (Type) null)
+            if (serviceType == null)
                 throw new ArgumentNullException(nameof (serviceType));
-            if (implementationType == (Type) null)
+            if (implementationType == null)
                 throw new ArgumentNullException(nameof (implementationType));
             // Plain IDisposable is rejected because the container would dispose transient
             // instances that are actually shared per version.
             if (typeof (IDisposable).IsAssignableFrom(implementationType) && !typeof (IRuntimeDisposable).IsAssignableFrom(implementationType))
                 throw new ArgumentException("To be used as versioned service, the class " + implementationType.FullName + " must implement IRuntimeDisposable instead of IDisposable", nameof (serviceType));
-            if (maintenanceImplementationType != (Type) null && typeof (IDisposable).IsAssignableFrom(maintenanceImplementationType) && !typeof (IRuntimeDisposable).IsAssignableFrom(maintenanceImplementationType))
+            if (maintenanceImplementationType != null && typeof (IDisposable).IsAssignableFrom(maintenanceImplementationType) && !typeof (IRuntimeDisposable).IsAssignableFrom(maintenanceImplementationType))
                 throw new ArgumentException("To be used as versioned service, the class " + maintenanceImplementationType.FullName + " must implement IRuntimeDisposable instead of IDisposable", nameof (serviceType));
-            ServiceCollectionServiceExtensions.AddSingleton<VersionedServiceRegistration>(services, new VersionedServiceRegistration(serviceType, implementationType, maintenanceImplementationType));
+            services.AddSingleton(new VersionedServiceRegistration(serviceType, implementationType, maintenanceImplementationType));
             // The concrete types are registered as transients so the factory can build them
             // through the container with constructor injection.
-            if (maintenanceImplementationType != (Type) null)
-                ServiceCollectionServiceExtensions.AddTransient(services, maintenanceImplementationType);
-            ServiceCollectionServiceExtensions.AddTransient(services, implementationType);
+            if (maintenanceImplementationType != null)
+                services.AddTransient(maintenanceImplementationType);
+            services.AddTransient(implementationType);
             // GetService is used here, unlike the factory overload's GetRequiredService. Without
             // an IRootServiceProvider a null is passed and the factory fails on first use.
-            ServiceCollectionServiceExtensions.AddTransient(services, serviceType, serviceProvider =>
-            VersionedServiceFactory(serviceType, ServiceProviderServiceExtensions.GetService<IRootServiceProvider>(serviceProvider)));
+            services.AddTransient(serviceType, serviceProvider =>
+            VersionedServiceFactory(serviceType, serviceProvider.GetService<IRootServiceProvider>()));
             return services;
         }
 
@@ -74,7 +74,7 @@ namespace FendaVia.Em2s.Runtime
         /// With no factory, the service type itself is built by ActivatorUtilities, so TService
         /// must be a concrete, constructible class.
         /// </summary>
-        public static IServiceCollection AddVersioned<TService>(this IServiceCollection services) => services.AddVersioned(typeof (TService), new Func<IServiceProvider, object>(provider => ActivatorUtilities.CreateInstance(provider, typeof (TService))));
+        public static IServiceCollection AddVersioned<TService>(this IServiceCollection services) => services.AddVersioned(typeof (TService), provider => ActivatorUtilities.CreateInstance(provider, typeof (TService)));
 
         public static RuntimeInitializationContext RegisterVersionedService(this RuntimeInitializationContext context, Type serviceType, Type implementationType)
         {
@@ -102,10 +102,10 @@ namespace FendaVia.Em2s.Runtime
         /// </summary>
         private static object VersionedServiceFactory(Type serviceType, IRootServiceProvider serviceProvider)
         {
-            var configuration = ServiceProviderServiceExtensions.GetService<IConfiguration>(serviceProvider);
+            var configuration = serviceProvider.GetService<IConfiguration>();
             // Last() takes the most recent registration, so a later AddVersioned for the same
             // service type wins. It throws if the type was never registered.
-            var versionedServiceInformation = ((IEnumerable<VersionedServiceRegistration>) ServiceProviderServiceExtensions.GetServices<VersionedServiceRegistration>(serviceProvider).ToArray<VersionedServiceRegistration>()).Last<VersionedServiceRegistration>(r => r.ServiceType == serviceType);
+            var versionedServiceInformation = serviceProvider.GetServices<VersionedServiceRegistration>().Last(r => r.ServiceType == serviceType);
 
             // Minimal mode never touches the version manager. Only a fallback type can satisfy the
             // request there.
@@ -151,11 +151,11 @@ namespace FendaVia.Em2s.Runtime
                 }
             }
 
-            var currentVersion = ServiceProviderServiceExtensions.GetRequiredService<IRuntimeCurrentVersionManager>(serviceProvider).GetCurrentVersion();
+            var currentVersion = serviceProvider.GetRequiredService<IRuntimeCurrentVersionManager>().GetCurrentVersion();
 
             if (currentVersion.HasValue)
             {
-                var versionedServiceManager = ServiceProviderServiceExtensions.GetRequiredService<IRuntimeVersionedServiceManager>(serviceProvider);
+                var versionedServiceManager = serviceProvider.GetRequiredService<IRuntimeVersionedServiceManager>();
                 // A cached instance for this version is reused, so all resolves within one version
                 // share one object.
                 var versionedService = versionedServiceManager.GetService(serviceType, currentVersion.Value);

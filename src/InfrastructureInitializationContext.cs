@@ -13,11 +13,10 @@ namespace FendaVia.Em2s.Runtime
         public InfrastructureInitializationContext(IEm2sRuntimeOptions options, Action<DbContextOptionsBuilder> contextBuilderAction)
         {
             var databaseType = options.Configuration.GetDatabaseType();
+            Services = options.Services;
             // GetConnectionString returns null when the named entry is missing; the context keeps
             // that null and does not reject it.
-            var connectionString = options.Configuration.GetConnectionString(databaseType == DatabaseType.Postgres ? options.PostGreConnectionStringName : options.ConnectionStringName);
-            Services = options.Services;
-            ConnectionString = connectionString;
+            ConnectionString = options.Configuration.GetConnectionString(databaseType == DatabaseType.Postgres ? options.PostGreConnectionStringName : options.ConnectionStringName);
             Type = databaseType;
             ContextBuilderAction = contextBuilderAction;
             Configuration = options.Configuration;

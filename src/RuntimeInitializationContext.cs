@@ -69,7 +69,7 @@ public class RuntimeInitializationContext
         ConfigureTracesActions = new ReadOnlyCollection<Action<TracerProviderBuilder>>(configureTracesActions);
         // Mode is read once from configuration here, so later configuration changes do not alter
         // it for this context.
-        Mode = RuntimeModeExtensions.GetRuntimeMode(configuration);
+        Mode = configuration.GetRuntimeMode();
     }
 
     internal AttachedEntityRegistrations AttachedEntities { get; }

@@ -53,7 +53,7 @@ public static class RuntimeInitializationContextExtension
         // repeated calls from several modules register the configurator once.
         if (!context.Services.Any((ServiceDescriptor p) => p.ServiceType == typeof(IConfigurationVersionAutoConfigurator) && p.ImplementationType == autoConfiguratorType))
         {
-            ServiceCollectionServiceExtensions.AddSingleton(context.Services, typeof(IConfigurationVersionAutoConfigurator), autoConfiguratorType);
+            context.Services.AddSingleton(typeof(IConfigurationVersionAutoConfigurator), autoConfiguratorType);
         }
     }
 
@@ -74,7 +74,7 @@ public static class RuntimeInitializationContextExtension
         // type.
         if (!context.Services.Any((ServiceDescriptor p) => p.ServiceType == typeof(IConfigurationVersionValidator) && p.ImplementationType == configurationVersionValidator))
         {
-            ServiceCollectionServiceExtensions.AddSingleton(context.Services, typeof(IConfigurationVersionValidator), configurationVersionValidator);
+            context.Services.AddSingleton(typeof(IConfigurationVersionValidator), configurationVersionValidator);
         }
     }
 

@@ -94,9 +94,9 @@ public abstract class RuntimeModuleBase : IRuntimeModule, IExecutionApplicationM
             // forwarded to the version.
             var taskRegistrationContext = new TaskRegistrationContext(context, context.EntityStore);
             registerTasksAction(taskRegistrationContext);
-            foreach ((LocalizableString Name, ITaskWorkflowFactory Factory, ScheduledTaskOptions Options) item in taskRegistrationContext.scheduledTasks)
+            foreach (var item in taskRegistrationContext.scheduledTasks)
             {
-                context.RegisterTask(item.Name, item.Factory, item.Options);
+                context.RegisterTask(item.Name, item.WorkflowFactory, item.Options);
             }
         }
     }
