@@ -155,7 +155,7 @@ public class RuntimeInitializationContext
         }
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public void RegisterAttachedScalarTimeSeries(Type entityType, AttachedEntityTag tag, Enum? defaultQuantity = null, Action<AttachedEntityConfigurationContext<FendaVia.Em2s.TimeSeries.ScalarTimeSeries>>? configurationAction = null)
     {
         ValidationHelper.IsNotNull(entityType, "entityType");
@@ -174,7 +174,7 @@ public class RuntimeInitializationContext
         value.Add(new AttachedScalarTimeSeriesRegistrationConfiguration(tag, defaultQuantity, configurationAction));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public void RegisterObject(Type objectType)
     {
         ValidationHelper.IsNotNull(objectType, "objectType");
@@ -187,7 +187,7 @@ public class RuntimeInitializationContext
         }
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public void RegisterSingletonEntity(Type type)
     {
         ValidationHelper.IsNotNull(type, "type");
@@ -225,14 +225,14 @@ public class RuntimeInitializationContext
         configureTracesActions.Add(tracerProvider);
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.MessageBus() options.")]
+    [Obsolete(UseMessageBusFeatureOptionsInsteadObsoleteMessage)]
     public void RegisterInternalEventHandler<TEventHandler, TEvent>() where TEventHandler : class, IInternalEventHandler<TEvent> where TEvent : class, IInternalEvent
     {
         // No duplicate check: registering the same handler twice lists it twice.
         internalEventHandlersTypes.Add(typeof(TEventHandler));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Infrastructure(options => options.ConfigureHealthCheck()) options.")]
+    [Obsolete(UseHealthCheckFeatureOptionsInsteadObsoleteMessage)]
     public void AddHealthCheck<T>(string name, HealthStatus? failureStatus = null, IEnumerable<string>? tags = null) where T : class, IHealthCheck
     {
         // AddHealthChecks can be called repeatedly; each call adds one more named check to the
@@ -240,7 +240,7 @@ public class RuntimeInitializationContext
         Services.AddHealthChecks().AddCheck<T>(name, failureStatus, tags);
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.MessageBus() options.")]
+    [Obsolete(UseMessageBusFeatureOptionsInsteadObsoleteMessage)]
     public void RegisterExternalEventHandler<TEventHandler, TEvent>() where TEventHandler : class, IEventHandler<TEvent> where TEvent : class, IEvent
     {
         externalEventHandlersTypes.Add(typeof(TEventHandler));

@@ -13,7 +13,7 @@ public static class RuntimeInitializationContextExtension
 {
     private const string UseConfigurationFeatureOptionsInsteadObsoleteMessage = "This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.";
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterAttachedEntity<TEntity, TAttachedEntity>(this RuntimeInitializationContext context, AttachedEntityTag tag, Action<AttachedEntityConfigurationContext<TAttachedEntity>>? configurationAction = null) where TEntity : EntityBase where TAttachedEntity : EntityBase
     {
         ValidationHelper.IsNotNull(context, "context");
@@ -23,14 +23,14 @@ public static class RuntimeInitializationContextExtension
         context.RegisterAttachedEntity(typeof(TEntity), tag, configurationAction);
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterAttachedProperty<TEntity, TAttachedProperty>(this RuntimeInitializationContext context) where TEntity : IEntityBase where TAttachedProperty : AttachedProperty
     {
         ValidationHelper.IsNotNull(context, "context");
         context.RegisterAttachedProperty(typeof(TEntity), typeof(TAttachedProperty));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterAttachedScalarTimeSeries<TEntity>(this RuntimeInitializationContext context, AttachedEntityTag tag, Enum? defaultQuantity = null, Action<AttachedEntityConfigurationContext<ScalarTimeSeries>>? configurationAction = null)
     {
         ValidationHelper.IsNotNull(context, "context");
@@ -38,7 +38,7 @@ public static class RuntimeInitializationContextExtension
         context.RegisterAttachedScalarTimeSeries(typeof(TEntity), tag, defaultQuantity, configurationAction);
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterAutoConfigurator<TConfigurationVersionAutoConfigurator>(this RuntimeInitializationContext context) where TConfigurationVersionAutoConfigurator : class, IConfigurationVersionAutoConfigurator
     {
         // Forwards to the Type overload, which adds the singleton only once per implementation
@@ -46,7 +46,7 @@ public static class RuntimeInitializationContextExtension
         context.RegisterAutoConfigurator(typeof(TConfigurationVersionAutoConfigurator));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterAutoConfigurator(this RuntimeInitializationContext context, Type autoConfiguratorType)
     {
         // Checks the service collection for this exact service and implementation pair, so
@@ -61,13 +61,13 @@ public static class RuntimeInitializationContextExtension
     ///     Register a configuration version validator.
     /// </summary>
     /// <typeparam name="TConfigurationVersionValidator">Configuration version validator type.</typeparam>
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterConfigurationVersionValidator<TConfigurationVersionValidator>(this RuntimeInitializationContext context) where TConfigurationVersionValidator : class, IConfigurationVersionValidator
     {
         context.RegisterConfigurationVersionValidator(typeof(TConfigurationVersionValidator));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterConfigurationVersionValidator(this RuntimeInitializationContext context, Type configurationVersionValidator)
     {
         // Same duplicate guard as auto-configurators: one singleton per validator implementation
@@ -78,13 +78,13 @@ public static class RuntimeInitializationContextExtension
         }
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterObject<TObject>(this RuntimeInitializationContext context) where TObject : class
     {
         context.RegisterObject(typeof(TObject));
     }
 
-    [Obsolete("This method is now accessible through the RuntimeInitializationContext.Features.Configuration() options.")]
+    [Obsolete(UseConfigurationFeatureOptionsInsteadObsoleteMessage)]
     public static void RegisterSingletonEntity<TEntity>(this RuntimeInitializationContext context) where TEntity : EntityBase
     {
         context.RegisterSingletonEntity(typeof(TEntity));

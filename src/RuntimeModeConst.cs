@@ -3,7 +3,7 @@ namespace FendaVia.Em2s.Runtime
     public static class RuntimeModeConst
     {
         /// <summary>
-        /// Must match the literal read in RuntimeModeExtensions.GetRuntimeMode.
+        /// The configuration key that RuntimeModeExtensions.GetRuntimeMode reads the mode from.
         /// </summary>
         public const string ConfigurationKey = "Em2s:Mode";
     }

@@ -22,10 +22,9 @@ public static class RuntimeModeExtensions
 
     public static RuntimeMode GetRuntimeMode(this IConfiguration configuration)
     {
-        // This key must stay equal to RuntimeModeConst.ConfigurationKey.
         try
         {
-            return configuration.GetValue<RuntimeMode>("Em2s:Mode");
+            return configuration.GetValue<RuntimeMode>(RuntimeModeConst.ConfigurationKey);
         }
         catch
         {
